@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.Win32;
@@ -13,7 +15,11 @@ namespace Obrotro.Xaxd.CdfCapture.LoggerService.Client.Tests
     public class LoggerServiceClientTests
     {
         const string ServiceKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Obrotro\CdfCaptureService";
-        readonly string _logFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        const string AppConfigSid = "S-1-5-21-1004336348-1177238915-682003330-1105";
+        readonly string _logFolder = NewFolder();
+        readonly string _receivedFolder = NewFolder();
+
+        static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 
         static int FreePort()
         {
@@ -31,6 +37,12 @@ namespace Obrotro.Xaxd.CdfCapture.LoggerService.Client.Tests
             Registry.SetValue(ServiceKey, "loggerServiceUri", serviceUri);
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Obrotro\Versions\Obrotro Virtual Desktop Agent", "Obrotro Virtual Desktop Agent - x64", "7.15.0");
             return new LoggerServiceClient(logFolder, "*.etl", new TraceModule("Tests"));
+        }
+
+        Stubs.LoggerService StartService(out string serviceUri)
+        {
+            serviceUri = "http://127.0.0.1:" + FreePort();
+            return new Stubs.LoggerService(serviceUri + "/", _receivedFolder, new[] { "accepted-token" });
         }
 
         string NewLogFile(string name)
@@ -60,6 +72,57 @@ namespace Obrotro.Xaxd.CdfCapture.LoggerService.Client.Tests
             Assert.True(CreateClient(_logFolder, "", closedUri).NotifyNewFileForUpload());
             Assert.True(File.Exists(first));
             Assert.True(File.Exists(second));
+        }
+
+        [Fact]
+        public void IsAuthorized_ThroughService_ReturnsBodyForAcceptedTokenAndBlanksUnknownToken()
+        {
+            using var service = StartService(out var serviceUri);
+
+            Assert.Equal("accepted-token", CreateClient(_logFolder, "accepted-token", serviceUri).IsAuthorized());
+            Assert.Null(CreateClient(_logFolder, "unknown-token", serviceUri).IsAuthorized());
+            Assert.Equal("", LoggerServiceClient.ReadToken());
+        }
+
+        [Fact]
+        public void NotifyNewFileForUpload_UploadsMatchingFilesOldestFirstAndDeletesThem()
+        {
+            using var service = StartService(out var serviceUri);
+            var older = NewLogFile("older.etl");
+            File.SetLastWriteTime(older, DateTime.Now.AddHours(-1));
+            var newer = NewLogFile("a-newer.etl");
+            var other = NewLogFile("other.txt");
+
+            Assert.True(CreateClient(_logFolder, "accepted-token", serviceUri).NotifyNewFileForUpload());
+
+            Assert.Equal(new[] { ("older.etl", "7.15.0", AppConfigSid), ("a-newer.etl", "7.15.0", AppConfigSid) },
+                service.Uploads.Select(u => (u.FileName, u.VdaVersion, u.VdaSid)));
+            Assert.Equal("trace older.etl", File.ReadAllText(Path.Combine(_receivedFolder, "older.etl")));
+            Assert.False(File.Exists(older));
+            Assert.False(File.Exists(newer));
+            Assert.True(File.Exists(other));
+        }
+
+        [Fact]
+        public void NotifyNewFileForUpload_RefusedOnLastTry_BlanksTokenAndKeepsFile()
+        {
+            using var service = StartService(out var serviceUri);
+            var file = NewLogFile("a.etl");
+
+            Assert.False(CreateClient(_logFolder, "refused-token", serviceUri).NotifyNewFileForUpload());
+            Assert.Equal("", LoggerServiceClient.ReadToken());
+            Assert.True(File.Exists(file));
+            Assert.Empty(service.Uploads);
+        }
+
+        [Fact]
+        public void NotifyNewFileForUpload_NoServiceOnLastTry_BlanksTokenAndKeepsFile()
+        {
+            var file = NewLogFile("a.etl");
+
+            Assert.False(CreateClient(_logFolder, "accepted-token", "http://127.0.0.1:" + FreePort()).NotifyNewFileForUpload());
+            Assert.Equal("", LoggerServiceClient.ReadToken());
+            Assert.True(File.Exists(file));
         }
     }
 }
