@@ -21,27 +21,28 @@ namespace Obrotro.Xaxd.CdfCapture.LoggerService.Client.Tests
 
         static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 
-        static int FreePort()
+        // An address on this machine where nothing listens until a test starts the stand-in there.
+        static string FreeLocalUri()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            return port;
+            return "http://127.0.0.1:" + port;
         }
 
         // Stores what the agent's setup stores and points the client at the given address.
-        static LoggerServiceClient CreateClient(string logFolder, string token, string serviceUri)
+        LoggerServiceClient CreateClient(string token, string serviceUri)
         {
             Registry.SetValue(ServiceKey + @"\Vda", "LoggerServiceToken", token);
             Registry.SetValue(ServiceKey, "loggerServiceUri", serviceUri);
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Obrotro\Versions\Obrotro Virtual Desktop Agent", "Obrotro Virtual Desktop Agent - x64", "7.15.0");
-            return new LoggerServiceClient(logFolder, "*.etl", new TraceModule("Tests"));
+            return new LoggerServiceClient(_logFolder, "*.etl", new TraceModule("Tests"));
         }
 
         Stubs.LoggerService StartService(out string serviceUri)
         {
-            serviceUri = "http://127.0.0.1:" + FreePort();
+            serviceUri = FreeLocalUri();
             return new Stubs.LoggerService(serviceUri + "/", _receivedFolder, new[] { "accepted-token" });
         }
 
@@ -55,21 +56,21 @@ namespace Obrotro.Xaxd.CdfCapture.LoggerService.Client.Tests
         [Fact]
         public void IsAuthorized_WithoutService_ReturnsLocalTokenAsIsAndNullWithoutToken()
         {
-            var closedUri = "http://127.0.0.1:" + FreePort();
+            var closedUri = FreeLocalUri();
 
-            Assert.Equal("LOCAL", CreateClient(_logFolder, "LOCAL", closedUri).IsAuthorized());
-            Assert.Null(CreateClient(_logFolder, "", closedUri).IsAuthorized());
+            Assert.Equal("LOCAL", CreateClient("LOCAL", closedUri).IsAuthorized());
+            Assert.Null(CreateClient("", closedUri).IsAuthorized());
         }
 
         [Fact]
         public void NotifyNewFileForUpload_WithoutFilesOrToken_ReturnsTrueAndKeepsFiles()
         {
-            var closedUri = "http://127.0.0.1:" + FreePort();
-            Assert.True(CreateClient(_logFolder, "LOCAL", closedUri).NotifyNewFileForUpload());
+            var closedUri = FreeLocalUri();
+            Assert.True(CreateClient("LOCAL", closedUri).NotifyNewFileForUpload());
 
             var first = NewLogFile("a.etl");
             var second = NewLogFile("b.etl");
-            Assert.True(CreateClient(_logFolder, "", closedUri).NotifyNewFileForUpload());
+            Assert.True(CreateClient("", closedUri).NotifyNewFileForUpload());
             Assert.True(File.Exists(first));
             Assert.True(File.Exists(second));
         }
@@ -79,8 +80,8 @@ namespace Obrotro.Xaxd.CdfCapture.LoggerService.Client.Tests
         {
             using var service = StartService(out var serviceUri);
 
-            Assert.Equal("accepted-token", CreateClient(_logFolder, "accepted-token", serviceUri).IsAuthorized());
-            Assert.Null(CreateClient(_logFolder, "unknown-token", serviceUri).IsAuthorized());
+            Assert.Equal("accepted-token", CreateClient("accepted-token", serviceUri).IsAuthorized());
+            Assert.Null(CreateClient("unknown-token", serviceUri).IsAuthorized());
             Assert.Equal("", LoggerServiceClient.ReadToken());
         }
 
@@ -93,7 +94,7 @@ namespace Obrotro.Xaxd.CdfCapture.LoggerService.Client.Tests
             var newer = NewLogFile("a-newer.etl");
             var other = NewLogFile("other.txt");
 
-            Assert.True(CreateClient(_logFolder, "accepted-token", serviceUri).NotifyNewFileForUpload());
+            Assert.True(CreateClient("accepted-token", serviceUri).NotifyNewFileForUpload());
 
             Assert.Equal(new[] { ("older.etl", "7.15.0", AppConfigSid), ("a-newer.etl", "7.15.0", AppConfigSid) },
                 service.Uploads.Select(u => (u.FileName, u.VdaVersion, u.VdaSid)));
@@ -109,7 +110,7 @@ namespace Obrotro.Xaxd.CdfCapture.LoggerService.Client.Tests
             using var service = StartService(out var serviceUri);
             var file = NewLogFile("a.etl");
 
-            Assert.False(CreateClient(_logFolder, "refused-token", serviceUri).NotifyNewFileForUpload());
+            Assert.False(CreateClient("refused-token", serviceUri).NotifyNewFileForUpload());
             Assert.Equal("", LoggerServiceClient.ReadToken());
             Assert.True(File.Exists(file));
             Assert.Empty(service.Uploads);
@@ -120,7 +121,7 @@ namespace Obrotro.Xaxd.CdfCapture.LoggerService.Client.Tests
         {
             var file = NewLogFile("a.etl");
 
-            Assert.False(CreateClient(_logFolder, "accepted-token", "http://127.0.0.1:" + FreePort()).NotifyNewFileForUpload());
+            Assert.False(CreateClient("accepted-token", FreeLocalUri()).NotifyNewFileForUpload());
             Assert.Equal("", LoggerServiceClient.ReadToken());
             Assert.True(File.Exists(file));
         }
