@@ -115,8 +115,8 @@ namespace Stubs
             var fileName = Path.GetFileName(logFile.Headers.ContentDisposition.FileName.Trim('"'));
             var data = logFile.ReadAsByteArrayAsync().GetAwaiter().GetResult();
             File.WriteAllBytes(Path.Combine(_folder, fileName), data);
-            var upload = (fileName, (long)data.Length, Part("vdaVersion")?.ReadAsStringAsync().Result, Part("vdaSid")?.ReadAsStringAsync().Result);
-            Console.WriteLine("Received {0} ({1} bytes), vdaVersion {2}, vdaSid {3}", upload.Item1, upload.Item2, upload.Item3, upload.Item4);
+            var upload = (FileName: fileName, Size: (long)data.Length, VdaVersion: Part("vdaVersion")?.ReadAsStringAsync().Result, VdaSid: Part("vdaSid")?.ReadAsStringAsync().Result);
+            Console.WriteLine("Received {0} ({1} bytes), vdaVersion {2}, vdaSid {3}", upload.FileName, upload.Size, upload.VdaVersion, upload.VdaSid);
             lock (Uploads)
             {
                 Uploads.Add(upload);
