@@ -31,12 +31,23 @@ namespace Obrotro.Xaxd.CdfCapture.LoggerService.Client.Tests
             return "http://127.0.0.1:" + port;
         }
 
-        // Stores what the agent's setup stores and points the client at the given address.
-        LoggerServiceClient CreateClient(string token, string serviceUri)
+        // Stores what the agent's setup stores, or no agent version when it is null, and points the client at the
+        // given address.
+        LoggerServiceClient CreateClient(string token, string serviceUri, string vdaVersion = "7.15.0")
         {
             Registry.SetValue(ServiceKey + @"\Vda", "LoggerServiceToken", token);
             Registry.SetValue(ServiceKey, "loggerServiceUri", serviceUri);
-            Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Obrotro\Versions\Obrotro Virtual Desktop Agent", "Obrotro Virtual Desktop Agent - x64", "7.15.0");
+            using (var versions = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Obrotro\Versions\Obrotro Virtual Desktop Agent"))
+            {
+                if (vdaVersion == null)
+                {
+                    versions.DeleteValue("Obrotro Virtual Desktop Agent - x64", false);
+                }
+                else
+                {
+                    versions.SetValue("Obrotro Virtual Desktop Agent - x64", vdaVersion);
+                }
+            }
             return new LoggerServiceClient(_logFolder, "*.etl", new TraceModule("Tests"));
         }
 
@@ -102,6 +113,12 @@ namespace Obrotro.Xaxd.CdfCapture.LoggerService.Client.Tests
             Assert.False(File.Exists(older));
             Assert.False(File.Exists(newer));
             Assert.True(File.Exists(other));
+
+            // Without the agent version in the registry the file still goes up, with an empty version.
+            var unversioned = NewLogFile("unversioned.etl");
+            Assert.True(CreateClient("accepted-token", serviceUri, vdaVersion: null).NotifyNewFileForUpload());
+            Assert.Equal(("unversioned.etl", ""), (service.Uploads.Last().FileName, service.Uploads.Last().VdaVersion));
+            Assert.False(File.Exists(unversioned));
         }
 
         [Fact]
