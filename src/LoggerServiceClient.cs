@@ -281,9 +281,7 @@ namespace Obrotro.Xaxd.CdfCapture.LoggerService.Client
                     // "logfile" and not "File".
                     contentFile.Headers.Add("Content-Disposition", "form-data; name=\"logfile\"; filename=\"" + Path.GetFileName(loggerFilePath) + "\"");
                     form.Add(contentFile, "File", Path.GetFileName(loggerFilePath));
-                    // A null VdaVersion, when the registry value is missing, is sent as an empty
-                    // string, as VdaSid is.
-                    form.Add(new StringContent(vdaInformation.VdaVersion ?? string.Empty), "vdaVersion");
+                    form.Add(new StringContent(vdaInformation.VdaVersion), "vdaVersion");
                     Log.TraceInformation("vdaInformation vdaVersion : {0}", vdaInformation.VdaVersion);
                     form.Add(new StringContent(vdaInformation.VdaSid), "vdaSid");
                     Log.TraceInformation("vdaInformation vdaSid : {0}", vdaInformation.VdaSid);

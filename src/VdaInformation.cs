@@ -16,7 +16,8 @@ namespace Obrotro.Xaxd.CdfCapture.LoggerService.Client
         public VdaInformation(string vdaVersion, TraceModule logger)
         {
             Log = logger;
-            VdaVersion = vdaVersion;
+            // A missing registry value, like a missing SID, is sent as an empty string.
+            VdaVersion = vdaVersion ?? string.Empty;
             // When no AD provider can be created, the SID is sent as an empty string.
             VdaSid = ComputerSid ?? string.Empty;
         }
