@@ -60,8 +60,7 @@ namespace Obrotro.Xaxd.CdfCapture.LoggerService.Client
 
         public static string ReadToken()
         {
-            var result = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Obrotro\CdfCaptureService\Vda", LoggerServiceTokenValueName, null) as string;
-            return result;
+            return Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Obrotro\CdfCaptureService\Vda", LoggerServiceTokenValueName, null) as string;
         }
 
         /// <summary>
@@ -261,8 +260,7 @@ namespace Obrotro.Xaxd.CdfCapture.LoggerService.Client
                 using (HttpContent content = new MultipartContent())
                 {
                     content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                    var result = httpClient.PostAsync(new Uri(_loggerServiceUri + @"/api/token/validate"), content).GetAwaiter().GetResult();
-                    return result;
+                    return httpClient.PostAsync(new Uri(_loggerServiceUri + @"/api/token/validate"), content).GetAwaiter().GetResult();
                 }
             }
         }
