@@ -149,7 +149,7 @@ namespace Obrotro.Xaxd.CdfCapture.LoggerService.Client
                 {
                     using (var response = UploadLogFile(staToken, _vdaInformation, fileInfo.FullName))
                     {
-                        // A 201 reply has already deleted the file at this point.
+                        // On a 201 reply ValidateResponse deletes the file.
                         if (ValidateResponse(response, fileInfo.FullName))
                         {
                             Log.TraceInformation("Attempt {0} of {1} to upload '{2}' succeeded", currentTry, DefaultNumberOfTries, fileInfo.FullName);
@@ -272,8 +272,8 @@ namespace Obrotro.Xaxd.CdfCapture.LoggerService.Client
                 httpClient.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", staToken);
                 using (var form = new MultipartFormDataContent())
                 {
-                    // The file stream is owned by the form, so disposing the form closes it. Until
-                    // then, deleting the file on a 201 happens while the stream is still open.
+                    // The file stream is owned by the form, so disposing the form closes it before
+                    // a 201 reply deletes the file.
                     var contentFile = new StreamContent(File.OpenRead(loggerFilePath));
                     // This header overrides the one form.Add generates, so the part is named
                     // "logfile" and not "File".
